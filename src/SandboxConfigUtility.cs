@@ -704,7 +704,7 @@ namespace Isolation.Common.Sandbox
             IDisposable windowSuppression = null;
 
             // 1. Build WSB configuration XML and hand it to the sandbox CLI.
-            string configXml = options.ToWsbConfigurationXml(overrideCommandTimeoutToStartup: true);
+            string configXml = options.ToWsbConfigurationXml(includeLogonCommand: true);
             Logger.Info($"Built WSB configuration XML for '{options.AppName}' ({configXml.Length} chars).");
 
             // Dev-mode artifact: persist the exact XML we hand to the CLI so engineers can inspect it.
