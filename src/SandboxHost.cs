@@ -92,9 +92,9 @@ namespace Isolation.Common.Sandbox
                     exePath = CommandLineUtil.GetExePath("brisatec_userapp_player.exe");
 
                 }
-                // _vhdMountDir is concatenated without quotes, so a mount path that contains
-                // spaces is split across arguments.
-                var argString = "//capdir " + _vhdMountDir + " //driver //force //sessionlock /elevate";
+                // _vhdMountDir is quoted, so a mount path that contains spaces reaches the player
+                // as one argument.
+                var argString = "//capdir \"" + _vhdMountDir + "\" //driver //force //sessionlock /elevate";
 
                 // Play the package.
                 Isolation.Common.Util.CommandLineUtil.RunLine(exePath, argString, "", true, false, ProcessWindowStyle.Hidden);
