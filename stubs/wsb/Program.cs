@@ -14,6 +14,12 @@ string stateDir = Path.Combine(Path.GetTempPath(), "wsb-stand-in");
 Directory.CreateDirectory(stateDir);
 string[] words = args.Where(arg => arg != "--raw").ToArray();
 string id = Option("--id");
+// Every command that names a sandbox (exec, ip, stop, connect) needs a running one.
+Sandbox target = id == null ? null : Find(id);
+if (id != null && target == null)
+{
+    return Fail($"Sandbox {id} not found.");
+}
 
 switch (words.FirstOrDefault())
 {
@@ -31,43 +37,23 @@ switch (words.FirstOrDefault())
     case "list":
         return Print(new { WindowsSandboxEnvironments = Running().Select(sandbox => new { sandbox.Id }) });
     case "exec":
-        Sandbox execTarget = Find(id);
-        if (execTarget == null)
-        {
-            return NotFound();
-        }
-        return Booted(execTarget) ? Print(new { ExitCode = 0 }) : Fail($"Sandbox {id} is still booting and can't run commands yet.");
+        return Booted(target) ? Print(new { ExitCode = 0 }) : Fail($"Sandbox {id} is still booting and can't run commands yet.");
     case "ip":
-        Sandbox ipTarget = Find(id);
-        if (ipTarget == null)
-        {
-            return NotFound();
-        }
-        var networks = Booted(ipTarget) ? new[] { new { IpV4Address = ipTarget.Address } } : [];
+        var networks = Booted(target) ? new[] { new { IpV4Address = target.Address } } : [];
         return Print(new { Networks = networks });
     case "stop":
-        Sandbox stopTarget = Find(id);
-        if (stopTarget == null)
-        {
-            return NotFound();
-        }
-        Kill(stopTarget.MachinePid, stopTarget.Id);
-        Kill(stopTarget.WindowPid, "WindowsSandboxRemoteSession");
-        foreach (string file in Directory.GetFiles(stateDir, stopTarget.Id + ".*"))
+        Kill(target.MachinePid, target.Id);
+        Kill(target.WindowPid, "WindowsSandboxRemoteSession");
+        foreach (string file in Directory.GetFiles(stateDir, target.Id + ".*"))
         {
             File.Delete(file);
         }
         return 0;
     case "connect":
-        Sandbox connectTarget = Find(id);
-        if (connectTarget == null)
-        {
-            return NotFound();
-        }
         if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
         {
-            int windowPid = StartDetached(StateFile(connectTarget.Id, ".window.log"), "WindowsSandboxRemoteSession");
-            Save(connectTarget with { WindowPid = windowPid });
+            int windowPid = StartDetached(StateFile(target.Id, ".window.log"), "WindowsSandboxRemoteSession");
+            Save(target with { WindowPid = windowPid });
         }
         return 0;
     case "machine":
@@ -96,8 +82,6 @@ int Fail(string message)
     Console.Error.WriteLine(message);
     return 1;
 }
-
-int NotFound() => Fail($"Sandbox {id} not found.");
 
 void Save(Sandbox sandbox) => File.WriteAllText(StateFile(sandbox.Id, ".json"), JsonSerializer.Serialize(sandbox));
 
