@@ -137,7 +137,9 @@ namespace Isolation.Common.Sandbox
             if (options.AllowExistingSandbox)
             {
                 // Existing sandbox reuse is opt-in because some callers intentionally own a stable .wsb artifact path.
-                var existingSandbox = AssessAndReconcileSandboxesAsync().GetAwaiter().GetResult();
+                // Outside the launch mutex another process may be booting a sandbox, so none is
+                // stopped here; the re-check under the mutex stops the unresponsive ones.
+                var existingSandbox = AssessAndReconcileSandboxesAsync(terminateUnresponsive: false).GetAwaiter().GetResult();
                 if (existingSandbox != null)
                 {
                     Logger.Info("Found existing sandbox instance that is responsive.");
@@ -162,11 +164,8 @@ namespace Isolation.Common.Sandbox
                 if (task.Result == null)
                 {
                     Logger.Error("Failed to launch new sandbox instance. Cleaning up.");
-                    // Cancel comes before cleanup so that any delay still holding the token ends
-                    // first. Cleanup then stops every listed sandbox, not only the one from this
-                    // attempt.
+                    // The cleanup already ran under the launch mutex, in LaunchNewSandboxWithGlobalMutex.
                     cts.Cancel(); // Signal cancellation to any pending operations
-                    TryTerminateSandboxProcesses();
                     throw new System.InvalidOperationException("Failed to launch new sandbox instance. Check logs for details.");
                 }
                 return task.Result;
@@ -214,12 +213,15 @@ namespace Isolation.Common.Sandbox
         /// Only a sandbox that answers the REST API is returned. The caller can then decide
         /// whether to reuse a survivor or launch fresh.</para>
         /// </summary>
+        /// <param name="terminateUnresponsive">False leaves unresponsive sandboxes running, for a check
+        /// made without the launch mutex.</param>
         /// <returns>
         /// A <see cref="SandboxInformation"/> for the first sandbox that passes the REST API readiness
         /// handshake, or <c>null</c> if no sandbox is responsive — in which case every detected sandbox
-        /// has been asked to stop and the caller should proceed straight to a fresh launch.
+        /// has been asked to stop, unless terminateUnresponsive is false, and the caller should proceed
+        /// straight to a fresh launch.
         /// </returns>
-        internal static async Task<SandboxInformation> AssessAndReconcileSandboxesAsync()
+        internal static async Task<SandboxInformation> AssessAndReconcileSandboxesAsync(bool terminateUnresponsive = true)
         {
             // A sandbox that passes is returned straight away. Any sandboxes listed after it are
             // not checked and are not stopped.
@@ -251,7 +253,10 @@ namespace Isolation.Common.Sandbox
                 {
                     // No IP means the guest never reported in. Don't even bother with API requests.
                     Logger.Warn($"Sandbox {sandboxId}: no IP address available. Terminating unresponsive sandbox.");
-                    await TerminateUnresponsiveSandboxAsync(sandboxId);
+                    if (terminateUnresponsive)
+                    {
+                        await TerminateUnresponsiveSandboxAsync(sandboxId);
+                    }
                     continue;
                 }
 
@@ -283,7 +288,10 @@ namespace Isolation.Common.Sandbox
                 Logger.Warn($"Sandbox {sandboxId}: failed readiness verification at {ipAddress}. Terminating unresponsive sandbox.");
                 // Removal failures are logged but do not stop the loop. Later sandboxes are still
                 // assessed, and the caller only gets null.
-                await TerminateUnresponsiveSandboxAsync(sandboxId);
+                if (terminateUnresponsive)
+                {
+                    await TerminateUnresponsiveSandboxAsync(sandboxId);
+                }
             }
 
             Logger.Info("Sandbox world state reconciled: no responsive sandboxes remain.");
@@ -613,7 +621,14 @@ namespace Isolation.Common.Sandbox
                     Logger.Info("Skipping reusable sandbox re-check after acquiring the global launch mutex because AllowExistingSandbox is false.");
                 }
 
-                return LaunchNewSandboxCoreAsync(options, cancellationToken, worldStateReconciled).GetAwaiter().GetResult();
+                var launched = LaunchNewSandboxCoreAsync(options, cancellationToken, worldStateReconciled).GetAwaiter().GetResult();
+                if (launched == null)
+                {
+                    // Cleanup stops every listed sandbox, so it runs only while the mutex is held,
+                    // when no other process can be launching one.
+                    TryTerminateSandboxProcesses();
+                }
+                return launched;
             }
             finally
             {
@@ -648,10 +663,13 @@ namespace Isolation.Common.Sandbox
                     Logger.Info($"Sandbox {sandboxId} is ready after {attempt} attempt(s).");
                     return;
                 }
-                catch (Exception ex) when (attempt < maxAttempts)
+                catch (Exception ex)
                 {
                     Logger.Debug($"Sandbox exec probe attempt {attempt}/{maxAttempts} failed: {ex.Message}");
-                    await Task.Delay(delayMs);
+                    if (attempt < maxAttempts)
+                    {
+                        await Task.Delay(delayMs);
+                    }
                 }
             }
 
@@ -792,7 +810,16 @@ namespace Isolation.Common.Sandbox
             int maxWaitSeconds = options.MaxWaitSeconds;
 
             Logger.Info($"Phase 2: Retrieving IP address for sandbox {sandboxIdFromStart}.");
-            var startIp = await WindowsSandboxCli.GetSandboxIPDirectAsync(sandboxIdFromStart);
+            string startIp = null;
+            try
+            {
+                startIp = await WindowsSandboxCli.GetSandboxIPDirectAsync(sandboxIdFromStart);
+            }
+            catch (Exception ex)
+            {
+                // Handled the same as an empty IP, so the hide lease is released and the launch cleaned up.
+                Logger.Warn($"Failed to retrieve IP address for sandbox {sandboxIdFromStart}: {ex.Message}");
+            }
             if (string.IsNullOrEmpty(startIp))
             {
                 windowSuppression?.Dispose();
@@ -807,11 +834,12 @@ namespace Isolation.Common.Sandbox
             // Liveness-check throttle: re-probe 'wsb list' at most once per SandboxRemovalTimeoutSeconds while waiting for the API
             // so we notice a crashed sandbox without spamming the wsb CLI.
             var lastLivenessCheck = 0;
+            var isReady = false;
 
             while (overallStopwatch.Elapsed.TotalSeconds < maxWaitSeconds)
             {
                 // 3a. Check API responsiveness directly — do NOT gate on exec or scheduler listing.
-                var isReady = await IsSandboxResponsive(startIp);
+                isReady = await IsSandboxResponsive(startIp);
                 if (isReady)
                 {
                     Logger.Info($"Phase 3: Sandbox API is responsive (after {overallStopwatch.Elapsed.TotalSeconds:F0}s total).");
@@ -841,7 +869,7 @@ namespace Isolation.Common.Sandbox
             }
 
             // 3c. Overall timeout check.
-            if (overallStopwatch.Elapsed.TotalSeconds >= maxWaitSeconds)
+            if (!isReady)
             {
                 windowSuppression?.Dispose();
                 Logger.Error($"Overall timeout ({maxWaitSeconds}s) exceeded waiting for sandbox API readiness.");

@@ -258,7 +258,8 @@ public class SandboxLaunchOptions
 
     /// <summary>
     /// Doubles trailing backslashes so the closing quote is not read as escaped. For example,
-    /// C:\dir\ becomes "C:\dir\\". Null gives "".
+    /// C:\dir\ becomes "C:\dir\\". An embedded quote becomes \" after its backslashes are doubled,
+    /// so a"b becomes "a\"b". Null gives "".
     /// </summary>
     private static string QuoteArg(string? arg)
     {
@@ -273,6 +274,6 @@ public class SandboxLaunchOptions
             trailingBackslashes++;
         }
 
-        return "\"" + arg + new string('\\', trailingBackslashes) + "\"";
+        return "\"" + System.Text.RegularExpressions.Regex.Replace(arg, @"(\\*)""", @"$1$1\""") + new string('\\', trailingBackslashes) + "\"";
     }
 }

@@ -119,7 +119,7 @@ public static class SandboxWindowHelper
                 // Hide any sandbox window that already exists before hooking new ones.
                 HideVisibleSandboxWindows();
 
-                handle = new WinEventHookHandle();
+                handle = new WinEventHookHandle(syncContext);
             }, null);
 
             // A handle whose SetWinEventHook call returned NULL is not kept; polling takes over
@@ -183,7 +183,7 @@ public static class SandboxWindowHelper
                     GetWindowThreadProcessId(hWnd, out uint resizedProcessId);
                     try
                     {
-                        Process proc = Process.GetProcessById((int)resizedProcessId);
+                        using Process proc = Process.GetProcessById((int)resizedProcessId);
                         if (proc.ProcessName.Contains("windowssandbox", StringComparison.OrdinalIgnoreCase))
                         {
                             resizedHandles.Add(hWnd);
@@ -235,6 +235,10 @@ public static class SandboxWindowHelper
         /// 0 = live, 1 = disposed; changed only through Interlocked.Exchange.
         /// </summary>
         private int _disposed;
+        /// <summary>
+        /// The context of the installing thread, the only thread on which UnhookWinEvent succeeds.
+        /// </summary>
+        private readonly SynchronizationContext _syncContext;
 
         /// <summary>Whether this instance holds a valid hook.</summary>
         public bool IsInvalid => _hook == nint.Zero;
@@ -242,8 +246,9 @@ public static class SandboxWindowHelper
         // PID cache: avoids process lookups for every window event.
         private readonly ConcurrentDictionary<uint, bool> _pidCache = new();
 
-        public WinEventHookHandle()
+        public WinEventHookHandle(SynchronizationContext syncContext)
         {
+            _syncContext = syncContext;
             // Bind the callback to a SINGLE delegate instance (INVARIANT:
             // never inline-lambda this, or the GC may collect it mid-session).
             _callback = OnWinEvent;
@@ -311,7 +316,8 @@ public static class SandboxWindowHelper
 
             if (_hook != nint.Zero)
             {
-                UnhookWinEvent(_hook);
+                // Dispose may run on any thread, so the unhook is sent to the installing one.
+                _syncContext.Send(_ => UnhookWinEvent(_hook), null);
                 Logger.Info($"WinEvent hook removed (handle: {_hook}).");
                 _hook = nint.Zero;
             }

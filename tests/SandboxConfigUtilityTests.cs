@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Text;
 using Isolation.Common.Sandbox;
 using Xunit;
@@ -76,6 +77,61 @@ public class SandboxConfigUtilityTests : IDisposable
         Assert.True(replacement.LaunchedNewInstance);
         Assert.NotEqual(silent, replacement.Id);
         Assert.Equal([replacement.Id], Running());
+    }
+
+    [Fact]
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public void LaunchProceedsWhenTheSandboxNeverAcceptsExecProbes()
+    {
+        string wsb = Environment.GetEnvironmentVariable("PATH")!.Split(':')
+            .Select(dir => Path.Combine(dir, "wsb")).First(File.Exists);
+        string wrapper = Path.Combine(Directory.CreateTempSubdirectory("exec-refused-").FullName, "wsb");
+        File.WriteAllText(wrapper, $"#!/bin/sh\n[ \"$2\" = exec ] && {{ echo 'Sandbox refuses commands.' >&2; exit 1; }}\nexec '{wsb}' \"$@\"\n");
+        File.SetUnixFileMode(wrapper, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        string path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(wrapper) + ":" + path);
+        try
+        {
+            // Every exec probe fails, for about a minute; the launch then goes on without them.
+            using SandboxInformation sandbox = SandboxConfigUtility.LaunchSandbox(Options());
+            Assert.True(sandbox.LaunchedNewInstance);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
+    public void LaunchStopsNoSandboxWhileAnotherLaunchHoldsTheMutex()
+    {
+        string booting = StartWithoutLogonCommand();
+        string mutexName = (string)typeof(SandboxConfigUtility)
+            .GetField("GlobalSandboxLaunchMutexName", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+        using ManualResetEventSlim held = new ManualResetEventSlim();
+        using ManualResetEventSlim release = new ManualResetEventSlim();
+        Thread otherLaunch = new Thread(() =>
+        {
+            using Mutex mutex = new Mutex(false, mutexName);
+            mutex.WaitOne();
+            held.Set();
+            release.Wait();
+            mutex.ReleaseMutex();
+        });
+        otherLaunch.Start();
+        held.Wait();
+        SandboxLaunchOptions options = Options();
+        options.MaxWaitSeconds = 1;
+        try
+        {
+            Assert.Throws<InvalidOperationException>(() => SandboxConfigUtility.LaunchSandbox(options));
+        }
+        finally
+        {
+            release.Set();
+            otherLaunch.Join();
+        }
+        Assert.Equal([booting], Running());
     }
 
     [Theory]

@@ -57,6 +57,9 @@ public class SandboxLaunchOptionsTests : IDisposable
         options.NoPersona = true;
         string full = LogonCommand(options);
         Assert.EndsWith(@" --args ""-x"" --nopersonacapture", full);
+
+        options.ShortcutArgs = "-open \"a b.txt\"";
+        Assert.EndsWith(@" --args ""-open \""a b.txt\"""" --nopersonacapture", LogonCommand(options));
     }
 
     [Fact]

@@ -54,15 +54,45 @@ public class SandboxWindowHelperTests
         }
     }
 
+    /// <summary>A context whose Send runs the work on a thread of its own, as a UI thread's does.</summary>
+    private sealed class ThreadContext : SynchronizationContext, IDisposable
+    {
+        private readonly BlockingCollection<Action> _work = new BlockingCollection<Action>();
+
+        public ThreadContext() =>
+            new Thread(() => { foreach (Action work in _work.GetConsumingEnumerable()) work(); }) { IsBackground = true }.Start();
+
+        public override void Send(SendOrPostCallback callback, object state)
+        {
+            using ManualResetEventSlim done = new ManualResetEventSlim();
+            _work.Add(() => { callback(state); done.Set(); });
+            done.Wait();
+        }
+
+        public void Dispose() => _work.CompleteAdding();
+    }
+
+    /// <summary>Whether the user32 stand-in's thread of an installed hook runs in this process.</summary>
+    private static bool HookThreadRuns() =>
+        Directory.GetDirectories("/proc/self/task").Any(task =>
+        {
+            try { return File.ReadAllText(task + "/comm").Trim() == "WinEventHook"; }
+            catch (IOException) { return false; } // the thread ended while the tasks were read
+        });
+
     [Fact]
     public void HookHidesAndSizesClientWindowsThatAppearUntilDisposed()
     {
-        using (SandboxWindowHelper.BeginHidingSandboxWindows(new SynchronizationContext()))
+        using ThreadContext uiThread = new ThreadContext();
+        using (SandboxWindowHelper.BeginHidingSandboxWindows(uiThread))
         {
+            Assert.True(HookThreadRuns());
             using Window window = new Window();
             Assert.True(window.Saw("unmap"));
             Assert.Equal(["map", "configure 100 100 1600 900", "unmap"], window.Seen);
         }
+        // Disposed on this thread, not on the one that installed the hook.
+        Assert.True(SpinWait.SpinUntil(() => !HookThreadRuns(), 2000));
 
         using Window after = new Window();
         Assert.True(after.Saw("map"));

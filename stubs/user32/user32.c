@@ -2,8 +2,10 @@
  * Stand-in for user32.dll on X11, built as libuser32.dll.so so that DllImport("user32.dll") finds it
  * through LD_LIBRARY_PATH. It holds only the functions that the library calls: top-level windows are
  * the children of the root window, a window's process is its _NET_WM_PID, and EVENT_OBJECT_SHOW is
- * the root window's MapNotify.
+ * the root window's MapNotify. As on Windows, UnhookWinEvent fails on any thread but the one that
+ * called SetWinEventHook; until it succeeds, the hook's thread, named WinEventHook, runs on.
  */
+#define _GNU_SOURCE
 #include <X11/Xatom.h>
 #include <X11/Xlib.h>
 #include <poll.h>
@@ -28,6 +30,7 @@ struct hook {
     Display *display;
     WinEventProc proc;
     pthread_t thread;
+    pthread_t owner;
     int stop[2];
 };
 
@@ -184,13 +187,15 @@ void *SetWinEventHook(uint32_t eventMin, uint32_t eventMax, void *module, WinEve
     XSelectInput(hook->display, DefaultRootWindow(hook->display), SubstructureNotifyMask);
     XSync(hook->display, False);
     pthread_create(&hook->thread, NULL, watch, hook);
+    pthread_setname_np(hook->thread, "WinEventHook");
+    hook->owner = pthread_self();
     return hook;
 }
 
 int UnhookWinEvent(void *handle)
 {
     struct hook *hook = handle;
-    if (!hook)
+    if (!hook || !pthread_equal(hook->owner, pthread_self()))
         return 0;
     if (write(hook->stop[1], "", 1) != 1)
         return 0;
