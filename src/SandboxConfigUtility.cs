@@ -164,7 +164,8 @@ namespace Isolation.Common.Sandbox
                 if (task.Result == null)
                 {
                     Logger.Error("Failed to launch new sandbox instance. Cleaning up.");
-                    // The cleanup already ran under the launch mutex, in LaunchNewSandboxWithGlobalMutex.
+                    // Any cleanup already ran under the launch mutex, in LaunchNewSandboxWithGlobalMutex;
+                    // none runs when the mutex wait timed out.
                     cts.Cancel(); // Signal cancellation to any pending operations
                     throw new System.InvalidOperationException("Failed to launch new sandbox instance. Check logs for details.");
                 }

@@ -83,12 +83,11 @@ public class SandboxConfigUtilityTests : IDisposable
     [System.Runtime.Versioning.SupportedOSPlatform("linux")]
     public void LaunchProceedsWhenTheSandboxNeverAcceptsExecProbes()
     {
-        string wsb = Environment.GetEnvironmentVariable("PATH")!.Split(':')
-            .Select(dir => Path.Combine(dir, "wsb")).First(File.Exists);
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        string wsb = path.Split(':').Select(dir => Path.Combine(dir, "wsb")).First(File.Exists);
         string wrapper = Path.Combine(Directory.CreateTempSubdirectory("exec-refused-").FullName, "wsb");
         File.WriteAllText(wrapper, $"#!/bin/sh\n[ \"$2\" = exec ] && {{ echo 'Sandbox refuses commands.' >&2; exit 1; }}\nexec '{wsb}' \"$@\"\n");
         File.SetUnixFileMode(wrapper, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        string path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(wrapper) + ":" + path);
         try
         {
