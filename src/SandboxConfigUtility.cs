@@ -175,7 +175,7 @@ namespace Isolation.Common.Sandbox
             {
                 // The token is only used during the launch call. Disposing it here is fine because
                 // nothing keeps it after this method returns.
-                cts?.Dispose();
+                cts.Dispose();
             }
         }
 
@@ -590,16 +590,16 @@ namespace Isolation.Common.Sandbox
                     // The mutex is system wide, so ownership can be abandoned if another app dies while holding it.
                     // Acquiring ownership is safe here because we immediately move into the same single-launch lifecycle.
                     mutexAcquired = true;
-                    Logger.Warn("Global sandbox launch mutex 'Global\\ProfileUnity.WindowsSandbox.Launch' was abandoned. Recovering and continuing.");
+                    Logger.Warn($"Global sandbox launch mutex '{GlobalSandboxLaunchMutexName}' was abandoned. Recovering and continuing.");
                 }
 
                 if (!mutexAcquired)
                 {
-                    Logger.Error("Timed out waiting for global sandbox launch mutex 'Global\\ProfileUnity.WindowsSandbox.Launch'.");
+                    Logger.Error($"Timed out waiting for global sandbox launch mutex '{GlobalSandboxLaunchMutexName}'.");
                     return null;
                 }
 
-                Logger.Info("Acquired global sandbox launch mutex 'Global\\ProfileUnity.WindowsSandbox.Launch'.");
+                Logger.Info($"Acquired global sandbox launch mutex '{GlobalSandboxLaunchMutexName}'.");
 
                 // Another app may finish a sandbox launch while this process is waiting on the mutex.
                 // Re-check before terminating/creating another sandbox so concurrent callers share the responsive sandbox.
@@ -638,11 +638,11 @@ namespace Isolation.Common.Sandbox
                     try
                     {
                         launchMutex.ReleaseMutex();
-                        Logger.Info("Released global sandbox launch mutex 'Global\\ProfileUnity.WindowsSandbox.Launch'.");
+                        Logger.Info($"Released global sandbox launch mutex '{GlobalSandboxLaunchMutexName}'.");
                     }
                     catch (ApplicationException ex)
                     {
-                        Logger.Error($"Failed to release global sandbox launch mutex 'Global\\ProfileUnity.WindowsSandbox.Launch'. Error: {ex.Message}");
+                        Logger.Error($"Failed to release global sandbox launch mutex '{GlobalSandboxLaunchMutexName}'. Error: {ex.Message}");
                     }
                 }
             }
@@ -732,8 +732,8 @@ namespace Isolation.Common.Sandbox
 
             // Determine user and user data directory we're using for the launch
             var userName = System.Environment.UserName;
-            var userAdminDir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "ProfileUnity", "SandBox", userName);
-            System.IO.Directory.CreateDirectory(userAdminDir);
+            var userDataDir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "ProfileUnity", "SandBox", userName);
+            System.IO.Directory.CreateDirectory(userDataDir);
 
             // Pre-launch safety net: skipped when the reconciliation pass already ran under the mutex.
             var preLaunchClear = true;
@@ -794,37 +794,36 @@ namespace Isolation.Common.Sandbox
             }
 
             // 2. Validate the sandbox ID returned by the start call.
-            var sandboxIdFromStart = sandboxId;
             // StartSandboxAsync may return an empty ID without throwing. The readiness wait and
             // the connect above then ran on that empty ID before this check rejects it.
-            if (string.IsNullOrWhiteSpace(sandboxIdFromStart))
+            if (string.IsNullOrWhiteSpace(sandboxId))
             {
                 windowSuppression?.Dispose();
                 Logger.Error($"wsb start returned empty sandbox ID for '{options.AppName}'.");
                 return null;
             }
-            Logger.Info($"wsb start returned sandbox ID: {sandboxIdFromStart}.");
+            Logger.Info($"wsb start returned sandbox ID: {sandboxId}.");
 
             // 3. Poll until the sandbox has booted and the API is ready.
             //    First we need an IP address; then we wait for the REST API on port 4243.
             System.Diagnostics.Stopwatch overallStopwatch = System.Diagnostics.Stopwatch.StartNew();
             int maxWaitSeconds = options.MaxWaitSeconds;
 
-            Logger.Info($"Phase 2: Retrieving IP address for sandbox {sandboxIdFromStart}.");
+            Logger.Info($"Phase 2: Retrieving IP address for sandbox {sandboxId}.");
             string startIp = null;
             try
             {
-                startIp = await WindowsSandboxCli.GetSandboxIPDirectAsync(sandboxIdFromStart);
+                startIp = await WindowsSandboxCli.GetSandboxIPDirectAsync(sandboxId);
             }
             catch (Exception ex)
             {
                 // Handled the same as an empty IP, so the hide lease is released and the launch cleaned up.
-                Logger.Warn($"Failed to retrieve IP address for sandbox {sandboxIdFromStart}: {ex.Message}");
+                Logger.Warn($"Failed to retrieve IP address for sandbox {sandboxId}: {ex.Message}");
             }
             if (string.IsNullOrEmpty(startIp))
             {
                 windowSuppression?.Dispose();
-                Logger.Error($"Failed to retrieve IP address for sandbox {sandboxIdFromStart}.");
+                Logger.Error($"Failed to retrieve IP address for sandbox {sandboxId}.");
                 return null;
             }
 
@@ -854,10 +853,10 @@ namespace Isolation.Common.Sandbox
                 {
                     lastLivenessCheck = elapsed;
                     var stillRunning = await WindowsSandboxCli.ListSandboxesAsync();
-                    if (stillRunning == null || !stillRunning.Contains(sandboxIdFromStart))
+                    if (stillRunning == null || !stillRunning.Contains(sandboxId))
                     {
                         windowSuppression?.Dispose();
-                        Logger.Error($"Sandbox instance {sandboxIdFromStart} crashed while waiting for API readiness. Elapsed: {elapsed}s.");
+                        Logger.Error($"Sandbox instance {sandboxId} crashed while waiting for API readiness. Elapsed: {elapsed}s.");
                         return null;
                     }
 
@@ -878,16 +877,16 @@ namespace Isolation.Common.Sandbox
             }
 
             // 4. Confirm the API answers consistently before handing the sandbox out.
-            if (!await WaitForSandboxReadinessAsync(startIp, $"new sandbox {sandboxIdFromStart}", ExistingSandboxReadyAttempts, ExistingSandboxReadyDelayMs, StableSandboxSuccessCount))
+            if (!await WaitForSandboxReadinessAsync(startIp, $"new sandbox {sandboxId}", ExistingSandboxReadyAttempts, ExistingSandboxReadyDelayMs, StableSandboxSuccessCount))
             {
                 windowSuppression?.Dispose();
-                Logger.Error($"Sandbox {sandboxIdFromStart} reached the status endpoint but failed readiness stabilization.");
+                Logger.Error($"Sandbox {sandboxId} reached the status endpoint but failed readiness stabilization.");
                 return null;
             }
 
             var result = new SandboxInformation
             {
-                Id = sandboxIdFromStart,
+                Id = sandboxId,
                 NetworkInfo = new NetworkInfo { IPv4Address = startIp },
                 // 'configFilePath' may be null if the artifact write failed (logged as a warning earlier); we
                 // surface string.Empty in that case.
