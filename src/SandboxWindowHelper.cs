@@ -95,10 +95,10 @@ public static class SandboxWindowHelper
     /// synchronously on that context's thread, which must pump messages.
     /// Without one, the polling fallback is used.
     /// </summary>
-    public static IDisposable BeginHidingSandboxWindows(System.Threading.SynchronizationContext? syncContext = null)
+    public static IDisposable BeginHidingSandboxWindows(SynchronizationContext? syncContext = null)
     {
         // Release any prior hook that didn't get cleaned up.
-        IDisposable? prior = System.Threading.Interlocked.Exchange(ref _activeHook, null);
+        IDisposable? prior = Interlocked.Exchange(ref _activeHook, null);
         // The prior handle's Dispose clears _activeHook only if it still points to that handle.
         prior?.Dispose();
 
@@ -109,7 +109,7 @@ public static class SandboxWindowHelper
         // the same job, just with ~50 ms latency.
         if (syncContext != null)
         {
-            Logger.Info($"Installing WinEvent hook for sandbox window hiding.");
+            Logger.Info("Installing WinEvent hook for sandbox window hiding.");
             WinEventHookHandle? handle = null;
             // Send blocks until the delegate has run on the context's thread, so handle is
             // assigned before it is checked below. Existing windows are hidden first because the
@@ -130,11 +130,11 @@ public static class SandboxWindowHelper
                 return handle;
             }
 
-            Logger.Warn($"WinEvent hook installation failed. Falling back to polling.");
+            Logger.Warn("WinEvent hook installation failed. Falling back to polling.");
         }
         else
         {
-            Logger.Info($"No SynchronizationContext provided. Using polling fallback.");
+            Logger.Info("No SynchronizationContext provided. Using polling fallback.");
         }
 
         return StartPollingFallback();
@@ -150,12 +150,12 @@ public static class SandboxWindowHelper
     /// </summary>
     public static void ResizeSandboxWindow()
     {
-        Logger.Info($"Resizing sandbox window.");
+        Logger.Info("Resizing sandbox window.");
         try
         {
             // Each window is positioned once. Later passes skip it, so a window moved within the
             // budget is not pulled back.
-            System.Collections.Generic.HashSet<nint> resizedHandles = new System.Collections.Generic.HashSet<nint>();
+            HashSet<nint> resizedHandles = new HashSet<nint>();
 
             // Target dimensions from the primary monitor
             int primaryWidth = System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width;
@@ -189,13 +189,9 @@ public static class SandboxWindowHelper
                             resizedHandles.Add(hWnd);
 
                             Logger.Debug($"Resizing isolation window (hwnd: {hWnd}) to {targetWidth}x{targetHeight}.");
-                            int width = targetWidth;
-                            int height = targetHeight;
-                            nint hWndInsertAfter = nint.Zero; // HWND_TOP
-
                             // Flags 0 means both position and size are applied, and the window
                             // goes to the top of the Z order.
-                            SetWindowPos(hWnd, hWndInsertAfter, targetX, targetY, width, height, 0);
+                            SetWindowPos(hWnd, nint.Zero, targetX, targetY, targetWidth, targetHeight, 0);
                         }
                     }
                     catch (Exception e)
@@ -206,7 +202,7 @@ public static class SandboxWindowHelper
                     // Returning true keeps EnumWindows going through all top-level windows.
                     return true;
                 }, nint.Zero);
-                System.Threading.Thread.Sleep(HideIterationDelayMs);
+                Thread.Sleep(HideIterationDelayMs);
             }
             Logger.Info($"Resize completed. Total unique windows resized: {resizedHandles.Count}");
         }
@@ -266,7 +262,7 @@ public static class SandboxWindowHelper
 
             if (_hook == nint.Zero)
             {
-                Logger.Error($"SetWinEventHook returned NULL.");
+                Logger.Error("SetWinEventHook returned NULL.");
                 return;
             }
 
@@ -325,10 +321,9 @@ public static class SandboxWindowHelper
             _pidCache.Clear();
 
             // Only clear if we are the active hook (prevents concurrent races)
-            IDisposable? self = this;
             // Clears _activeHook only if it still refers to this handle, so disposing an older
             // handle cannot drop a newer one.
-            Interlocked.CompareExchange(ref _activeHook, null, self);
+            Interlocked.CompareExchange(ref _activeHook, null, this);
         }
     }
 
@@ -356,11 +351,10 @@ public static class SandboxWindowHelper
             // next token check.
             _cts.Cancel();
             _cts.Dispose();
-            Logger.Info($"Polling-based sandbox window hiding stopped.");
+            Logger.Info("Polling-based sandbox window hiding stopped.");
 
             // Only clear if we are the active hook (prevents concurrent races)
-            IDisposable? self = this;
-            Interlocked.CompareExchange(ref _activeHook, null, self);
+            Interlocked.CompareExchange(ref _activeHook, null, this);
         }
     }
 
@@ -385,7 +379,7 @@ public static class SandboxWindowHelper
     /// </summary>
     private static void PollHideSandboxWindows(CancellationToken ct)
     {
-        Logger.Info($"Polling-based sandbox window hiding started.");
+        Logger.Info("Polling-based sandbox window hiding started.");
         HashSet<nint> handled = new HashSet<nint>();
         int hiddenCount = 0;
         for (int i = 0; i < HideIterationLimit && !ct.IsCancellationRequested; i++)
