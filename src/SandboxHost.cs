@@ -97,7 +97,7 @@ namespace Isolation.Common.Sandbox
                 var argString = "//capdir \"" + _vhdMountDir + "\" //driver //force //sessionlock /elevate";
 
                 // Play the package.
-                Isolation.Common.Util.CommandLineUtil.RunLine(exePath, argString, "", true, false, ProcessWindowStyle.Hidden);
+                CommandLineUtil.RunLine(exePath, argString, "", true, false, ProcessWindowStyle.Hidden);
             }
             catch (Exception ex)
             {
@@ -128,7 +128,7 @@ namespace Isolation.Common.Sandbox
                 var argString = "/install";
 
                 // Install the container service.
-                Isolation.Common.Util.CommandLineUtil.RunLine(exePath, argString, "", true, false, ProcessWindowStyle.Hidden);
+                CommandLineUtil.RunLine(exePath, argString, "", true, false, ProcessWindowStyle.Hidden);
             }
             catch (Exception ex)
             {
