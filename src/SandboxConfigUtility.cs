@@ -167,7 +167,7 @@ namespace Isolation.Common.Sandbox
                     // Any cleanup already ran under the launch mutex, in LaunchNewSandboxWithGlobalMutex;
                     // none runs when the mutex wait timed out.
                     cts.Cancel(); // Signal cancellation to any pending operations
-                    throw new System.InvalidOperationException("Failed to launch new sandbox instance. Check logs for details.");
+                    throw new InvalidOperationException("Failed to launch new sandbox instance. Check logs for details.");
                 }
                 return task.Result;
             }

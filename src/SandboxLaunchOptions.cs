@@ -229,8 +229,8 @@ public class SandboxLaunchOptions
         StringBuilder sb = new();
         sb.Append($"{QuoteArg(windowMgrPath)} --server");
         // VhdMountDir may be null here; QuoteArg then emits "".
-        sb.Append($" --vhdmountdir {QuoteArg(VhdMountDir!)}");
-        sb.Append($" --execute {QuoteArg(ShortcutTarget!)}");
+        sb.Append($" --vhdmountdir {QuoteArg(VhdMountDir)}");
+        sb.Append($" --execute {QuoteArg(ShortcutTarget)}");
         sb.Append(" --firewall --debug");
         sb.Append($" --path {QuoteArg(hostSandboxBase)}");
         sb.Append($" --user {QuoteArg(currentUpn)}");
@@ -238,7 +238,7 @@ public class SandboxLaunchOptions
 
         if (!string.IsNullOrEmpty(ShortcutArgs))
         {
-            sb.Append($" --args {QuoteArg(ShortcutArgs!)}");
+            sb.Append($" --args {QuoteArg(ShortcutArgs)}");
         }
 
         if (NoPersona)
